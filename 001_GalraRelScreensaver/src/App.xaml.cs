@@ -22,7 +22,6 @@ using GalraRel.Screensaver.Utils;
 using GalraRel.Screensaver.View;
 using Application = System.Windows.Application;
 using Brushes = System.Windows.Media.Brushes;
-using Point = GalraRel.Screensaver.Model.Point;
 using Screen = System.Windows.Forms.Screen;
 
 namespace GalraRel.Screensaver  
@@ -51,7 +50,7 @@ namespace GalraRel.Screensaver
         private int InitialisedModelCount;
         private int StartedModelCount;
 
-        private PreviewWindow previewWindow;
+        private PreviewForm previewWindow;
 
 
         /// <summary>
@@ -200,6 +199,10 @@ namespace GalraRel.Screensaver
                     // start tracking but on another thread
                     // this means that Analytics can time out quickly but the screensaver will be up and running
                     BeginTracking();
+
+                    // close the screensaver when the monitors change
+                    DisplayInformation.Instance.DisplayConfigurationChanged += OnDisplayConfigurationChanged;
+                    DisplayInformation.Instance.Start();
 
                     // The first non-primary screen gets the configured secondary channel. Every
                     // further screen gets secondaryTile2, which is "sport", or "tvshowbiz" when

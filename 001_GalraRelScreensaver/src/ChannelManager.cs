@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GalraRel.Screensaver.Model;
-using GalraRel.Screensaver.Channels;
 using GalraRel.Screensaver.Logging;
 
 

@@ -4,12 +4,8 @@ using System.Windows.Media.Animation;
 using GalraRel.Screensaver.Model;
 using System.Runtime.Serialization.Json;
 using GalraRel.Screensaver.Utils;
-using TELRIREL.Common.Utils;
 using GalraRel.Screensaver.Logging;
 using GalraRel.Screensaver.View;
-using QuaveZo;
-using GalraRel.Screensaver.Source;
-using GalraRel.Screensaver.Data;
 using System.Windows.Threading;
 using System.Windows.Media.Effects;
 

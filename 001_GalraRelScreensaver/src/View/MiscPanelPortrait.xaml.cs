@@ -6,17 +6,10 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using GalraRel.Screensaver.Model;
 using GalraRel.Screensaver.Utils;
-using TELRIREL.Common.Utils;
 using System.Drawing.Imaging;
 using GalraRel.Screensaver.Logging;
 using GalraRel.Screensaver.View;
 using System.Windows.Threading;
-using GalraRel.Screensaver.Data;
-using GalraRel.Screensaver.Source;
-using GalraRel.Screensaver.Model.MenuItem;
-using GalraRel.Screensaver.Command;
-using GalraRel.Screensaver.Dialogs;
-using GalraRel.Screensaver.Globalization;
 using GalraRel.Screensaver.Update;
 
 namespace GalraRel.Screensaver.View

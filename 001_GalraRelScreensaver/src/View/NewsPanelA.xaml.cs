@@ -10,14 +10,8 @@ using GalraRel.Screensaver.Model;
 using System.Diagnostics;
 using System.Runtime.Serialization.Json;
 using GalraRel.Screensaver.Utils;
-using TELRIREL.Common.Utils;
 using GalraRel.Screensaver.Logging;
 using GalraRel.Screensaver.View;
-using QuaveZo;
-using GalraRel.Screensaver.Dialogs;
-using GalraRel.Screensaver.Source;
-using GalraRel.Screensaver.Data;
-using GalraRel.Screensaver.Network;
 using System.Windows.Media.Effects;
 
 namespace GalraRel.Screensaver.View

@@ -8,7 +8,7 @@ using System.Windows.Media.Animation;
 using GalraRel.Screensaver.Logging;
 using GalraRel.Screensaver.Model;
 using GalraRel.Screensaver.Utils;
-using GalraRelStorage;
+using GalraRel.Storage;
 using System.IO.IsolatedStorage;
 
 namespace GalraRel.Screensaver.View
