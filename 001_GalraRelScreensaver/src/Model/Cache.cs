@@ -67,7 +67,7 @@ namespace GalraRel.Screensaver.Model
         /// <summary>
         /// The channel's own cache file.
         /// </summary>
-        public string CacheFile
+        private string CacheFile
         {
             get { return ScreensaverSettings.CacheFolder + "Cache_" + channelName + ".xml"; }
         }

@@ -18,10 +18,7 @@ namespace GalraRel.Screensaver.Utils
         {
             try
             {
-                if (!string.IsNullOrEmpty(url))
-                {
-                    Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-                }
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
