@@ -8,6 +8,8 @@ namespace GalraRel.Tests
         [Fact]
         public void BeginCheckConnectionOnce_ReportsDisconnectedThenConnected()
         {
+            // Another test may have left the watchdog disconnected; a change of state is tested.
+            Watchdog.Instance.IsConnected = true;
             int connected = 0;
             int disconnected = 0;
             Watchdog.Instance.Connected += (s, e) => connected++;
