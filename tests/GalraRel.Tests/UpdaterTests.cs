@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Reflection;
 using GalraRel.Screensaver.Model;
 using GalraRel.Screensaver.Update;
 using Xunit;
@@ -32,6 +35,26 @@ namespace GalraRel.Tests
 
             Globals.UpdateLocation = TestServer.DeadUrl() + "UpdateInfo.xml";
             Assert.False(Updater.IsUpdateAvailable());
+        }
+    
+        [Fact]
+        public void UnsignedUpdateExecutable_FailsTheCertificateChecks()
+        {
+            Type utils = Assembly.Load("GalraRel").GetType("GalraRel.Service.Utils", true);
+            string exe = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".exe");
+            File.WriteAllText(exe, "MZ unsigned");
+            try
+            {
+                foreach (string check in new[] { "CheckUpdateCertificate", "CheckAnyExeCertificate" })
+                {
+                    object passed = utils.GetMethod(check, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { exe });
+                    Assert.False((bool)passed, check);
+                }
+            }
+            finally
+            {
+                File.Delete(exe);
+            }
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Security.Cryptography.X509Certificates;
@@ -47,14 +48,41 @@ namespace GalraRel.Service
             }
         }
 
+        /// <summary>
+        /// True only when the update carries a trusted signature from the same issuer, with the
+        /// same public key, as this program.
+        /// </summary>
         internal static bool CheckUpdateCertificate(string localExePath)
         {
-            return true;
+            try
+            {
+                if (!CheckAnyExeCertificate(localExePath))
+                {
+                    return false;
+                }
+                X509Certificate2 cert2 = new X509Certificate2(X509Certificate.CreateFromSignedFile(localExePath));
+                byte[] ownKey = GetOwnPublicKey();
+                return ownKey != null && cert2.IssuerName.Name == GetOwnIssuerName() && cert2.GetPublicKey().SequenceEqual(ownKey);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
+        /// <summary>
+        /// True only when the executable's embedded signature verifies and chains to a trusted root.
+        /// </summary>
         internal static bool CheckAnyExeCertificate(string localExePath)
         {
-            return true;
+            try
+            {
+                return WinTrust.VerifyEmbeddedSignature(localExePath);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
     }
 }

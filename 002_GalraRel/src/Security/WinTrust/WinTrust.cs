@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace Security.WinTrust
 {
@@ -59,5 +61,79 @@ namespace Security.WinTrust
     {
         HGlobal,
         CoTaskMem,
+    }
+
+    /// <summary>
+    /// WINTRUST_FILE_INFO: the file whose embedded signature is checked.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    class WinTrustFileInfo
+    {
+        public uint StructSize = (uint)Marshal.SizeOf(typeof(WinTrustFileInfo));
+        public string FilePath;
+        public IntPtr hFile = IntPtr.Zero;
+        public IntPtr pgKnownSubject = IntPtr.Zero;
+
+        public WinTrustFileInfo(string filePath)
+        {
+            FilePath = filePath;
+        }
+    }
+
+    /// <summary>
+    /// WINTRUST_DATA: a check of one file, without UI.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    class WinTrustData
+    {
+        public uint StructSize = (uint)Marshal.SizeOf(typeof(WinTrustData));
+        public IntPtr PolicyCallbackData = IntPtr.Zero;
+        public IntPtr SIPClientData = IntPtr.Zero;
+        public UiChoice UIChoice = UiChoice.NoUI;
+        public RevocationCheckFlags RevocationChecks = RevocationCheckFlags.None;
+        public UnionChoice UnionChoice = UnionChoice.File;
+        public IntPtr FileInfoPtr;
+        public StateAction StateAction = StateAction.Ignore;
+        public IntPtr StateData = IntPtr.Zero;
+        public IntPtr URLReference = IntPtr.Zero;
+        public TrustProviderFlags ProvFlags = TrustProviderFlags.Safer;
+        public UIContext UIContext = UIContext.Execute;
+    }
+
+    static class WinTrust
+    {
+        /// <summary>
+        /// WINTRUST_ACTION_GENERIC_VERIFY_V2: Authenticode verification of a file.
+        /// </summary>
+        static readonly Guid GenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [DllImport("wintrust.dll", ExactSpelling = true)]
+        static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, WinTrustData pWVTData);
+
+        /// <summary>
+        /// True only when the file carries an embedded signature that verifies and chains to a
+        /// trusted root.
+        /// </summary>
+        internal static bool VerifyEmbeddedSignature(string fileName)
+        {
+            IntPtr fileInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+            try
+            {
+                Marshal.StructureToPtr(new WinTrustFileInfo(fileName), fileInfo, false);
+                try
+                {
+                    // INVALID_HANDLE_VALUE: no interactive user is asked.
+                    return WinVerifyTrust(new IntPtr(-1), GenericVerifyV2, new WinTrustData { FileInfoPtr = fileInfo }) == 0;
+                }
+                finally
+                {
+                    Marshal.DestroyStructure(fileInfo, typeof(WinTrustFileInfo));
+                }
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(fileInfo);
+            }
+        }
     }
 }
