@@ -77,8 +77,8 @@ namespace GalraRel.Screensaver
         #region Properties
         
         /// <summary>
-        /// Sorted by channel id, not by screen order. Read from the cache cleanup task as well as
-        /// the UI thread.
+        /// Sorted by channel id and then screen number, not by screen order. Read from the cache
+        /// cleanup task as well as the UI thread.
         /// </summary>
         readonly SortedList<string,Channel> channels = new SortedList<string, Channel>();
         public static ChannelManager channelManager;
@@ -145,7 +145,8 @@ namespace GalraRel.Screensaver
                     int pid = 0;
                     // A watchdog restart arrives as "/s /w <pid>", the form Restart() builds. The
                     // new instance waits here until the crashed process has fully exited before it
-                    // opens its own windows.
+                    // opens its own windows; one that has already exited is not found and not waited
+                    // for.
                     if (e.Args.Length > 1 && firstArgs.ToLower().Equals("s"))
                     {
                         first = e.Args[1].Substring(1,1);
@@ -154,7 +155,7 @@ namespace GalraRel.Screensaver
                             if (int.TryParse(e.Args[2], out pid))
                             {
                                 LogWriter.Instance.WriteToLog("Process was restarted from a crash. Waiting for PID " + pid.ToString() + " to quit.",false);
-                                var p = Process.GetProcessById(pid,Environment.MachineName);
+                                var p = Process.GetProcesses().FirstOrDefault(running => running.Id == pid);
                                 if (p != null)
                                 {
                                     p.WaitForExit();
@@ -260,10 +261,9 @@ namespace GalraRel.Screensaver
 
                         // Using a factory create our required channels
                         var channel = Channel.Create(settings, channelId, isPortrait);
-                        // channels is keyed by channel id, so ids must be unique. A screen mapped
-                        // to an id already added makes Add throw, and the outer catch logs it with
-                        // no further windows created.
-                        channels.Add(channelId, channel);
+                        // Keyed by channel id and screen number, since from the third secondary
+                        // screen on several screens show the same channel.
+                        channels.Add(channelId + " " + channels.Count, channel);
 
                         // if this is a primary screen i.e. the screen that would be shown in the
                         // control panel preview window, mark it as so
@@ -316,8 +316,16 @@ namespace GalraRel.Screensaver
                                                         };
 
                         var cache = channel.Cache as Cache;
+                        var cacheCounted = false;
                         cache.CacheUpdatedEventHandler += (o,args) =>
                                                         {
+                                                            // Each screen's cache counts once, however often
+                                                            // it updates.
+                                                            if (cacheCounted)
+                                                            {
+                                                                return;
+                                                            }
+                                                            cacheCounted = true;
                                                             CachesInitialised++;
 
                                                             // CleanupDiskCache() needs every channel's current
@@ -358,8 +366,11 @@ namespace GalraRel.Screensaver
                     var tmp = new WindowInteropHelper(cWin);
                     // The argument has the form "/c:<handle>", and Substring(3) drops "/c:". The
                     // dialog is owned by the parent of that window, so it stays modal over the
-                    // caller.
-                    tmp.Owner = NativeMethods.GetParent(new IntPtr(long.Parse(parent.Substring(3))));
+                    // caller. A bare "/c" names no window, and the dialog then has no owner.
+                    if (parent.Length > 3)
+                    {
+                        tmp.Owner = NativeMethods.GetParent(new IntPtr(long.Parse(parent.Substring(3))));
+                    }
 
                     cWin.ShowDialog();
 
@@ -638,7 +649,7 @@ namespace GalraRel.Screensaver
                     // track this app
                     try
                     {
-                        var s = new Random(12345678);
+                        var s = new Random();
 
                         // setup tracking request
                         // All params are important!
@@ -716,14 +727,18 @@ namespace GalraRel.Screensaver
                                 {
                                     Globals.IsUpdateEnabled = true;
 
-                                    foreach (var pair in channels)
+                                    // This callback runs on a pool thread; the windows, and the
+                                    // channels list that startup fills, belong to the UI thread.
+                                    Dispatcher.BeginInvoke(new Action(() =>
                                     {
-                                        if (pair.Value.Window as IScreensaverWindow != null)
+                                        foreach (var pair in channels)
                                         {
-                                            (pair.Value.Window as IScreensaverWindow).UpdatingEnabled = true;
+                                            if (pair.Value.Window as IScreensaverWindow != null)
+                                            {
+                                                (pair.Value.Window as IScreensaverWindow).UpdatingEnabled = true;
+                                            }
                                         }
-                                        
-                                    }                                                                       
+                                    }));
                                 }
                             }
                         }                   
@@ -774,11 +789,14 @@ namespace GalraRel.Screensaver
             try
             {
                 // Guards against re-entry, since Close() can be reached from startup failures and
-                // from windows. Later calls do nothing, even if the first one failed.
+                // from windows. Later calls do nothing; the first one shuts down even when the
+                // update check or dialog fails.
                 if (!CloseHandlerRunning)
                 {
                     CloseHandlerRunning = true;
-                    LogWriter.Instance.WriteToLog("Close() called", true);
+                    try
+                    {
+                        LogWriter.Instance.WriteToLog("Close() called", true);
 
                         // settings is null when Close() runs before it is loaded, for example with
                         // no arguments or after a failed watchdog wait.
@@ -816,10 +834,13 @@ namespace GalraRel.Screensaver
                             }
                             
                         }
-
-                    if (Current != null)
+                    }
+                    finally
                     {
-                        Current.Shutdown();    
+                        if (Current != null)
+                        {
+                            Current.Shutdown();    
+                        }
                     }
                 }
             }

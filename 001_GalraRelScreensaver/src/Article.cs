@@ -93,25 +93,31 @@ public class article : IComparable, ICloneable, IDisposable
         {
             article a = new article();
 
-            a.headline = (string)this.headline.Clone();
-            a.id = (string)this.id.Clone();
+            a.headline = this.headline;
+            a.id = this.id;
             a.IsNew = this.IsNew;
             a.timestamp = this.timestamp;
             a.age = this.age;
             a.IsLoadedFromCache = this.IsLoadedFromCache;
 
-            a.largeImage = (string)this.largeImage.Clone();
+            a.largeImage = this.largeImage;
             a.LargeBitmap = this.LargeBitmap.Clone();
             a.LargeBitmap.Freeze();
             a.IsLargeImageCached = this.IsLargeImageCached;
+            a.LargeImageCachePath = this.LargeImageCachePath;
+            a.LargeImageUrl = this.LargeImageUrl;
 
-            a.smallImage = (string)this.smallImage.Clone();
+            a.smallImage = this.smallImage;
             a.SmallBitmap = this.SmallBitmap.Clone();
             a.SmallBitmap.Freeze();
             a.IsSmallImageCached = this.IsSmallImageCached;
+            a.SmallImageCachePath = this.SmallImageCachePath;
+            a.SmallImageUrl = this.SmallImageUrl;
+            a.IsCached = this.IsCached;
+            a.MarkedForDelete = this.MarkedForDelete;
 
             a.IsCurrentlyVisible = this.IsCurrentlyVisible;
-            a.url = (string)this.url.Clone();
+            a.url = this.url;
             a._isValidated = this._isValidated;
             a.video = this.video;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Net;
+using System.Threading;
 using System.Windows.Media.Imaging;
 using System.Xml;
 using System.Xml.Serialization;
@@ -123,8 +124,11 @@ namespace GalraRel.Screensaver.Model
                 request.Timeout = Globals.WebRequestResponseTimeout;
 
                 // The request is passed as state so RespCallback can call EndGetResponse on it.
-                // Failures before this point are only logged and no event follows.
-                request.BeginGetResponse(RespCallback, request);
+                // Failures before this point are only logged and no event follows. Timeout does not
+                // apply to an asynchronous request, so a stalled one is aborted after that time and
+                // RespCallback gets a WebException.
+                IAsyncResult result = request.BeginGetResponse(RespCallback, request);
+                ThreadPool.RegisterWaitForSingleObject(result.AsyncWaitHandle, (state, timedOut) => { if (timedOut) request.Abort(); }, null, request.Timeout, true);
             }
             catch (Exception ex)
             {
@@ -203,13 +207,11 @@ namespace GalraRel.Screensaver.Model
                                         {
                                             ms.Seek(0, SeekOrigin.Begin);
 
-                                            // This may happen, even though status code is 200 OK
-                                            if (res.ContentLength > 0)
+                                            // An empty body may come, even though status code is
+                                            // 200 OK. The bytes read are counted, since a server
+                                            // may send no length header.
+                                            if (ms.Length > 0)
                                             {
-                                                // ContentLength is -1 when the server sends no
-                                                // length, so such a response sets no bitmap and the
-                                                // article fails validation even though the body was
-                                                // read.
                                                 byte[] imageData = ms.ToArray();
 
                                                 ar.SmallBitmap = new BitmapImage();
@@ -310,8 +312,9 @@ namespace GalraRel.Screensaver.Model
                                         {
                                             ms.Seek(0, SeekOrigin.Begin);
 
-                                            // This may happen, even though status code is 200 OK
-                                            if (res.ContentLength > 0)
+                                            // An empty body may come, even though status code is
+                                            // 200 OK; a body sent without a length counts too.
+                                            if (ms.Length > 0)
                                             {
                                                 byte[] imageData = ms.ToArray();
 

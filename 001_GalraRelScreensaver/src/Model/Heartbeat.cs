@@ -96,8 +96,11 @@ namespace GalraRel.Screensaver.Model
             finally
             {
                 // In a finally block so the heartbeat keeps running even when a Tick handler
-                // throws.
-                timer.Enabled = true;
+                // throws. A Stop during the Tick has dropped the timer, and nothing re-arms.
+                if (timer != null)
+                {
+                    timer.Enabled = true;
+                }
             }
         }
     }

@@ -151,13 +151,14 @@ namespace GalraRel.Screensaver.Model
         {
             if (disposing)
             {
-                // Handlers are detached before the timer and tasks are torn down, so no tick or
-                // reconnect starts new work mid-dispose. Stop detaches the tick handler again, and
-                // removing an absent handler has no effect.
+                // Handlers are detached before the timer and tasks are torn down, so no tick,
+                // reconnect or feed starts new work mid-dispose. Stop detaches the tick handler
+                // again, and removing an absent handler has no effect.
                 Heartbeat.Instance.Tick -= OnHeartbeatTick;
 
                 Watchdog.Instance.Connected -= OnConnected;
                 Watchdog.Instance.Disconnected -= OnDisconnected;
+                _feedHandler.FeedResponseArrived -= _feedHandler_FeedResponseArrived;
                 Stop();
 
                 pollingTimer.Dispose();
@@ -466,13 +467,13 @@ namespace GalraRel.Screensaver.Model
         {
             LogWriter.Instance.WriteToLog("DEBUG: SwapQueues", true);
 
-            // Locks are taken as index lock, then current list, then new list. Monitor locks are
-            // re-entrant, so the getters taking the index lock again on this thread do not block.
-            lock (queueIndexLockObj)
+            // Locks are taken as current list, then new list, then index lock, the order of the
+            // article requests, which lock the current list and then read the index.
+            lock (CurrentQueue)
             {
-                lock (CurrentQueue)
+                lock (NewQueue)
                 {
-                    lock (NewQueue)
+                    lock (queueIndexLockObj)
                     {
                         int i = CurrentQueueIndex;
                         CurrentQueueIndex = NewQueueIndex;
@@ -623,11 +624,14 @@ namespace GalraRel.Screensaver.Model
                 // reports a connection. The save runs half a second after the tick.
                 if (_cache.Size > 0 && Watchdog.Instance.IsConnected)
                 {
-                    tasks.Add(Task.Factory.StartNew(() =>
+                    lock (lockObj)
                     {
-                        Thread.Sleep(500);
-                        _cache.Save();
-                    }));
+                        tasks.Add(Task.Factory.StartNew(() =>
+                        {
+                            Thread.Sleep(500);
+                            _cache.Save();
+                        }));
+                    }
                 }
             }
             catch (Exception ex)
@@ -756,9 +760,11 @@ namespace GalraRel.Screensaver.Model
                             CurrentQueue.Add(a);
                         }
                     }
-                    else if (NextArticlePosition < CurrentQueue.Count)
+                    else if (NumberOfNewArticles > 0 && NextArticlePosition < CurrentQueue.Count)
                     {
-                        // find article position in new feed, use closest to current position
+                        // find article position in new feed, use closest to current position. Only
+                        // a feed with new stories is swapped in below, so only then does the
+                        // position move to the feed's index.
                         int newPos = NextArticlePosition;
                         int ptr = -1;
                         bool oper = false;

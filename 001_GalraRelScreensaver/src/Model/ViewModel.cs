@@ -526,6 +526,9 @@ namespace GalraRel.Screensaver.Model
         {
             if (disposing)
             {
+                this.Model.OnNewArticle -= Model_OnNewArticle;
+                this.Model.OnInitialise -= Model_OnInitialise;
+                this.Model.OnNewArticleCountChanged -= Model_OnNewArticleCountChanged;
                 this.Model = null;
                 viewArticles.Clear();
             }

@@ -162,11 +162,12 @@ namespace GalraRel.Screensaver.View
         }
 
         private List<DisplayInfo> _screens = new List<DisplayInfo>(); 
+        private readonly object screensLock = new object();
         public void Start()
         {
             // Baseline snapshot is taken before the first tick, so the first poll has something to
             // compare against.
-            lock(_screens) _screens = GetDisplays().ToList<DisplayInfo>();
+            lock(screensLock) _screens = GetDisplays().ToList<DisplayInfo>();
             if (timer == null)
             {
                 timer = new Timer(2000);
@@ -185,25 +186,27 @@ namespace GalraRel.Screensaver.View
             // nothing.
             if (_screens == null || _screens.Count == 0)
             {
-                lock (_screens) _screens = GetDisplays().ToList();
+                lock (screensLock) _screens = GetDisplays().ToList();
                 return;
             }
 
             var lastScreens = new List<DisplayInfo>();
 
-            // Copy the previous snapshot before it is replaced.
+            // Copy the previous snapshot before it is replaced. The new one is compared from a
+            // local, since AllDisplays may replace the stored one meanwhile.
             foreach (var screen in _screens) lastScreens.Add(screen.Clone());
-            lock (_screens) _screens = GetDisplays().ToList();
+            var screens = GetDisplays().ToList();
+            lock (screensLock) _screens = screens;
 
 
             bool changed = false;
 
             // Entries are compared by position, so the same monitors enumerated in another order
             // count as a change.
-            if (lastScreens.Count != _screens.Count) changed = true;
+            if (lastScreens.Count != screens.Count) changed = true;
             else
-                for (int i = 0; i < _screens.Count; i++)
-                    if (!_screens[i].Equals(lastScreens[i])) changed = true;
+                for (int i = 0; i < screens.Count; i++)
+                    if (!screens[i].Equals(lastScreens[i])) changed = true;
 
             // Runs on a thread-pool thread, not the UI thread.
             if (changed) RaisePropertyChanged();
@@ -251,7 +254,7 @@ namespace GalraRel.Screensaver.View
             {
                 // Re-queries and replaces the stored snapshot, so the next poll compares against
                 // this result.
-                lock(_screens) _screens = GetDisplays().ToList();
+                lock(screensLock) _screens = GetDisplays().ToList();
                 return _screens;
             }
         }

@@ -147,9 +147,11 @@ namespace GalraRel.Screensaver.View
             storyboard2.Children.Add(keepOpacity);
             storyboard2.Completed += new EventHandler(slidein_Completed);
 
+            // The hold starts before the fade, and the fade is composed on top of it, so the fade
+            // sets the opacity while the hold still runs to its completion.
             storyboard.Begin();
-            storyboard1.Begin();
             storyboard2.Begin();
+            storyboard1.Begin(this, HandoffBehavior.Compose);
 
 
 

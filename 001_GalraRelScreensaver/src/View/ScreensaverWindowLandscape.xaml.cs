@@ -209,7 +209,7 @@ namespace GalraRel.Screensaver.View
             BannerImage.Visibility = Visibility.Visible;
             BannerImage.Opacity = 1;
 
-            // The handle is recorded so that IsApplicationActive can recognise this window as one
+            // The handle is recorded so that IsWindowScreensaver can recognise this window as one
             // of the screensaver's own.
             var hwnd = new WindowInteropHelper(GetWindow(this)).Handle;
             App.WindowHandles.Add(hwnd);
@@ -1125,8 +1125,8 @@ namespace GalraRel.Screensaver.View
         }
 
         /// <summary>
-        /// Losing focus or mouse capture closes the screensaver only when no registered screensaver
-        /// window remains.
+        /// Losing focus or mouse capture closes the screensaver only when none of its windows is
+        /// in the foreground.
         /// </summary>
         void MainScreensaverWindow_LostFocus(object sender, RoutedEventArgs e)
         {
@@ -1188,14 +1188,14 @@ namespace GalraRel.Screensaver.View
         }
 
         /// <summary>
-        /// Returns true when any window of this application has a handle recorded in Window_Loaded.
-        /// It never looks at which window is in the foreground.
+        /// Returns true when a window of this application is the foreground window. A screensaver
+        /// window still loading counts too, since its handle is recorded only in Window_Loaded.
         /// </summary>
         bool IsApplicationActive()
         {
             foreach (var wnd in System.Linq.Enumerable.OfType<Window>(Application.Current.Windows))
             {
-                if (IsWindowScreensaver(wnd))
+                if (IsActive(wnd))
                     return true;
             }
             return false;

@@ -1138,7 +1138,7 @@ namespace GalraRel.Screensaver.View
         }
 
         /// <summary>
-        /// Closes only when none of the application's windows is a registered screensaver window.
+        /// Closes only when none of the application's windows is in the foreground.
         /// </summary>
         private void MainScreensaverWindow_LostFocus(object sender, RoutedEventArgs e)
         {
@@ -1207,14 +1207,15 @@ namespace GalraRel.Screensaver.View
         }
 
         /// <summary>
-        /// Returns true when any open window of this application has a handle registered in
-        /// App.WindowHandles. It does not check which window is in the foreground.
+        /// Returns true when an open window of this application is the foreground window. A
+        /// screensaver window still loading counts too, since its handle is registered in
+        /// App.WindowHandles only in Window_Loaded.
         /// </summary>
         private bool IsApplicationActive()
         {
             foreach (var wnd in System.Linq.Enumerable.OfType<Window>(Application.Current.Windows))
             {
-                if (IsWindowScreensaver(wnd))
+                if (IsActive(wnd))
                 {
                     return true;
                 }
