@@ -36,7 +36,7 @@ namespace GalraRel.Tests
             Globals.UpdateLocation = TestServer.DeadUrl() + "UpdateInfo.xml";
             Assert.False(Updater.IsUpdateAvailable());
         }
-    
+
         [Fact]
         public void UnsignedUpdateExecutable_FailsTheCertificateChecks()
         {
