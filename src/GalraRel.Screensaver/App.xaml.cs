@@ -171,12 +171,12 @@ namespace GalraRel.Screensaver
                 }
 
                 channelManager = new ChannelManager();
-                settings = ScreensaverSettings.Load("RenbeVan.xml");
+                settings = ScreensaverSettings.Load(ScreensaverSettings.SettingsFile);
 
                 Globals.BaseUrl = settings.BaseUrl;
                 Globals.IsExtensiveLoggingEnabled = settings.DetailedLogging;
 
-                settings.Save("RenbeVan.xml");
+                settings.Save(ScreensaverSettings.SettingsFile);
                             
                 if (firstArgs.ToLower().Equals("p"))
                 {
@@ -826,7 +826,7 @@ namespace GalraRel.Screensaver
                                         // Declining turns automatic updates off and saves that, so
                                         // the prompt does not appear on later runs.
                                         settings.AutoUpdates = false; // annoying each run
-                                        settings.Save("RenbeVan.xml");
+                                        settings.Save(ScreensaverSettings.SettingsFile);
                                     }
                                 }
 

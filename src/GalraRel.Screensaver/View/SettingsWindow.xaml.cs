@@ -54,7 +54,7 @@ namespace GalraRel.Screensaver.View
             }
 
             // Must use the same file name as the save in btnClose_Click.
-            this.settings = ScreensaverSettings.Load("RenbeVan.xml");
+            this.settings = ScreensaverSettings.Load(ScreensaverSettings.SettingsFile);
 
             SetSliders();
         }
@@ -62,7 +62,7 @@ namespace GalraRel.Screensaver.View
         private void btnClose_Click(object sender, RoutedEventArgs e)
         {
             // Only this button saves. Closing the window any other way drops the changes.
-            this.settings.Save("RenbeVan.xml");
+            this.settings.Save(ScreensaverSettings.SettingsFile);
             this.Close();
         }
 
