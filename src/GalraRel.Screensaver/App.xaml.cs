@@ -104,7 +104,7 @@ namespace GalraRel.Screensaver
             {
 
                 // validate server certificates
-                ServicePointManager.ServerCertificateValidationCallback = CheckCerificate;
+                ServicePointManager.ServerCertificateValidationCallback = CheckCertificate;
 
                 Assembly assembly = Assembly.GetExecutingAssembly();
                 var fileVersion = FileVersionInfo.GetVersionInfo(assembly.Location);
@@ -361,18 +361,18 @@ namespace GalraRel.Screensaver
                 else if (firstArgs.ToLower().Equals("c"))
                 {
                     var parent = e.Args[0].ToLower().Trim();
-                    var cWin = new SettingsWindow();
+                    var settingsWindow = new SettingsWindow();
 
-                    var tmp = new WindowInteropHelper(cWin);
+                    var interopHelper = new WindowInteropHelper(settingsWindow);
                     // The argument has the form "/c:<handle>", and Substring(3) drops "/c:". The
                     // dialog is owned by the parent of that window, so it stays modal over the
                     // caller. A bare "/c" names no window, and the dialog then has no owner.
                     if (parent.Length > 3)
                     {
-                        tmp.Owner = NativeMethods.GetParent(new IntPtr(long.Parse(parent.Substring(3))));
+                        interopHelper.Owner = NativeMethods.GetParent(new IntPtr(long.Parse(parent.Substring(3))));
                     }
 
-                    cWin.ShowDialog();
+                    settingsWindow.ShowDialog();
 
                 
                 }
@@ -649,11 +649,11 @@ namespace GalraRel.Screensaver
                     // track this app
                     try
                     {
-                        var s = new Random();
+                        var random = new Random();
 
                         // setup tracking request
                         // All params are important!
-                        var url = "http://newspublisher.analytics.example/b/ss/newsaddonsprod/0/CS-1.4.2-DN2/" + s.Next().ToString() +
+                        var url = "http://newspublisher.analytics.example/b/ss/newsaddonsprod/0/CS-1.4.2-DN2/" + random.Next().ToString() +
                                   "?AQB=1&ce=UTF-8&ns=newspublisher&cdp=3&pccr=1&pageName=NewsScreensaver%20Open&g=http%3A%2F%2Fwww.news.example&cc=GBP&ch=screensaver&events=event2&c1=screensaver&v1=D%3Dc1&c4=screensaver&v4=D%3Dc4&v11=NewsScreensaver%20Open&v12=D%3Dch&pe=lnk_o&pev1=http%3A%2F%2Fwww.news.example&pev2=NewsScreensaver%20Launched&AQE=1";
                         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                         request.UserAgent = "NewsScreensaver/1.0 (Windows NT 6.1; WOW64) AdobeAppMeasurement/CS-1.4.2 (KHTML, like Gecko) NewsScreensaver";
@@ -884,7 +884,7 @@ namespace GalraRel.Screensaver
         /// Validates server certificates
         /// </summary>
         /// <returns>true if the certificate has no policy errors, false to treat as error</returns>
-        private bool CheckCerificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        private bool CheckCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             // ServicePointManager applies this callback process-wide, so every HTTPS request made
             // by the app accepts only certificates with no policy errors.

@@ -45,7 +45,7 @@ namespace GalraRel.Screensaver
                 //
 
 
-                List<article> CloneNewQueue = new List<article>();
+                List<article> articlesToRemove = new List<article>();
 
                 foreach (KeyValuePair<string, article> ar in cache)
                 {
@@ -60,13 +60,13 @@ namespace GalraRel.Screensaver
                            
                             // Removal waits until after the loop so the store is not changed while
                             // it is being enumerated.
-                            CloneNewQueue.Add(ar.Value);
+                            articlesToRemove.Add(ar.Value);
                         }
                     }
                 }
             
-                LogWriter.Instance.WriteToLog(" ----- Articles that are too old and will be removed (" + CloneNewQueue.Count + ") : -----", true);
-                foreach (article ar in CloneNewQueue)
+                LogWriter.Instance.WriteToLog(" ----- Articles that are too old and will be removed (" + articlesToRemove.Count + ") : -----", true);
+                foreach (article ar in articlesToRemove)
                 {
                     if (!String.IsNullOrEmpty(ar.SmallImageCachePath)
                         && System.IO.File.Exists(ar.SmallImageCachePath))

@@ -442,19 +442,19 @@ namespace GalraRel.Screensaver.Model
                             s.Position = 0;
                             using (XmlReader xmlReader2 = XmlReader.Create(s))
                             {
-                                var ss = (screensaver)serializer.Deserialize(xmlReader2);
+                                var feed = (screensaver)serializer.Deserialize(xmlReader2);
 
                                 // An empty timestamp keeps the previous startTime, so the next
                                 // request asks for the same window again. A missing meta element
                                 // throws and is only logged.
-                                if (!string.IsNullOrEmpty(ss.meta.serverTimestamp))
+                                if (!string.IsNullOrEmpty(feed.meta.serverTimestamp))
                                 {
-                                    startTime = ss.meta.serverTimestamp;
+                                    startTime = feed.meta.serverTimestamp;
                                 }
 
                                 if (FeedResponseArrived != null)
                                 {
-                                    FeedResponseArrived(this, new FeedResponseArrivedEventArgs(ss));
+                                    FeedResponseArrived(this, new FeedResponseArrivedEventArgs(feed));
                                 }
                             }
                         }

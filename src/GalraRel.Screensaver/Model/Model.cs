@@ -767,7 +767,7 @@ namespace GalraRel.Screensaver.Model
                         // position move to the feed's index.
                         int newPos = NextArticlePosition;
                         int ptr = -1;
-                        bool oper = false;
+                        bool found = false;
                         // Realigns the read position to the new feed. The first article from the
                         // current position onward that also appears in the feed gives the new
                         // position as its index there. With position 3, where item 3 is absent
@@ -780,11 +780,11 @@ namespace GalraRel.Screensaver.Model
                             if (ptr >= 0)
                             {
                                 newPos = ptr;
-                                oper = true;
+                                found = true;
                                 break;
                             }
                         }
-                        if (!oper)
+                        if (!found)
                         {
                             newPos = 0;
                         }

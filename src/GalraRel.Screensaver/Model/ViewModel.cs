@@ -171,17 +171,17 @@ namespace GalraRel.Screensaver.Model
                 switch (this.Model.Settings.ChannelId)
                 {
                     case "home": // UK
-                        SolidColorBrush BlueBrush = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FF004DB3")));
-                        BlueBrush.Freeze();
-                        return BlueBrush;
+                        SolidColorBrush UkBrush = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FF004DB3")));
+                        UkBrush.Freeze();
+                        return UkBrush;
                     case "ushome":
-                        SolidColorBrush RedBrush = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FF004DB3")));
-                        RedBrush.Freeze();
-                        return RedBrush;
+                        SolidColorBrush UsBrush = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FF004DB3")));
+                        UsBrush.Freeze();
+                        return UsBrush;
                     case "auhome":
-                        SolidColorBrush GreenBrush = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FF004DB3")));
-                        GreenBrush.Freeze();
-                        return GreenBrush;
+                        SolidColorBrush AuBrush = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FF004DB3")));
+                        AuBrush.Freeze();
+                        return AuBrush;
                     default:
                         SolidColorBrush DefaultBrush = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FF004DB3")));
                         DefaultBrush.Freeze();
@@ -332,9 +332,9 @@ namespace GalraRel.Screensaver.Model
         {
             get
             {
-                Brush ForebroundDark = _FGColorDark.Clone();
-                ForebroundDark.Freeze();
-                return ForebroundDark;
+                Brush ForegroundDark = _FGColorDark.Clone();
+                ForegroundDark.Freeze();
+                return ForegroundDark;
             }
 
             set
@@ -475,7 +475,7 @@ namespace GalraRel.Screensaver.Model
                 // drops out and the new article goes last. With a count of 3 and [A, B, C], adding
                 // D gives [B, C, D], and A is marked invisible and disposed.
                 ar.IsCurrentlyVisible = true;
-                article through = viewArticles[0];
+                article oldest = viewArticles[0];
                 for (int i = 1; i < viewArticles.Count; i++)
                 {
                     viewArticles[i - 1] = viewArticles[i];
@@ -483,8 +483,8 @@ namespace GalraRel.Screensaver.Model
                 // Writing at ViewArticleCount - 1 assumes the list already holds exactly
                 // ViewArticleCount items.
                 viewArticles[ViewArticleCount - 1] = ar;
-                through.IsCurrentlyVisible = false;
-                through.Dispose();
+                oldest.IsCurrentlyVisible = false;
+                oldest.Dispose();
             }
 
             // Ids are sent in display order, oldest first, after every arrival, so the Model

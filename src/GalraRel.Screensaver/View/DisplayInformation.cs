@@ -209,7 +209,7 @@ namespace GalraRel.Screensaver.View
                     if (!screens[i].Equals(lastScreens[i])) changed = true;
 
             // Runs on a thread-pool thread, not the UI thread.
-            if (changed) RaisePropertyChanged();
+            if (changed) RaiseDisplayConfigurationChanged();
             }
             finally
             {
@@ -259,7 +259,7 @@ namespace GalraRel.Screensaver.View
             }
         }
 
-        private void RaisePropertyChanged()
+        private void RaiseDisplayConfigurationChanged()
         {
             if (DisplayConfigurationChanged != null) DisplayConfigurationChanged();
         }
