@@ -1170,7 +1170,7 @@ namespace GalraRel.Screensaver.View
         /// Returns true only when this window's handle is the foreground window. A null window
         /// returns false.
         /// </summary>
-        bool IsActive(Window wnd)
+        bool IsForegroundWindow(Window wnd)
         {
             if (wnd == null) return false;
 
@@ -1195,7 +1195,7 @@ namespace GalraRel.Screensaver.View
         {
             foreach (var wnd in System.Linq.Enumerable.OfType<Window>(Application.Current.Windows))
             {
-                if (IsActive(wnd))
+                if (IsForegroundWindow(wnd))
                     return true;
             }
             return false;

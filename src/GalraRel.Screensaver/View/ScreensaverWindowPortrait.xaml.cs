@@ -1180,7 +1180,7 @@ namespace GalraRel.Screensaver.View
         }
 
 
-        private bool IsActive(Window wnd)
+        private bool IsForegroundWindow(Window wnd)
         {
             if (wnd == null)
             {
@@ -1215,7 +1215,7 @@ namespace GalraRel.Screensaver.View
         {
             foreach (var wnd in System.Linq.Enumerable.OfType<Window>(Application.Current.Windows))
             {
-                if (IsActive(wnd))
+                if (IsForegroundWindow(wnd))
                 {
                     return true;
                 }
