@@ -1193,7 +1193,7 @@ namespace GalraRel.Screensaver.View
         /// </summary>
         bool IsApplicationActive()
         {
-            foreach (var wnd in System.Linq.Enumerable.OfType<Window>(Application.Current.Windows))
+            foreach (var wnd in Application.Current.Windows.OfType<Window>())
             {
                 if (IsForegroundWindow(wnd))
                     return true;
