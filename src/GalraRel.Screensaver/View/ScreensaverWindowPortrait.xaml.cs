@@ -405,10 +405,10 @@ namespace GalraRel.Screensaver.View
             Storyboard.SetTarget(fadeOut, BannerImage);
             Storyboard.SetTargetProperty(fadeOut, new PropertyPath(UIElement.OpacityProperty));
 
-            Storyboard on = new Storyboard();
-            on.Children.Add(fadeOut);
-            on.Completed += fadeOutBanner_Completed;
-            on.Begin();
+            Storyboard storyboard = new Storyboard();
+            storyboard.Children.Add(fadeOut);
+            storyboard.Completed += fadeOutBanner_Completed;
+            storyboard.Begin();
         }
 
         /// <summary>
@@ -448,16 +448,16 @@ namespace GalraRel.Screensaver.View
                         ClearPanel(containerPanel);
 
                         // Create new panel to display
-                        var p1 = new NewsPanelA(ViewModel, localArticles[8]);
+                        var newPanel = new NewsPanelA(ViewModel, localArticles[8]);
                         // ActualWidth and ActualHeight are zero until the container has been laid
                         // out, so a tile built before the first layout pass has no size. The size
                         // is fixed at creation and does not follow later resizes.
-                        p1.Width = containerPanel.ActualWidth;
-                        p1.Height = containerPanel.ActualHeight;
-                        p1.Name = "frontPanel";
-                        p1.Animate = false;
-                        p1.Animations.Clear();
-                        containerPanel.Children.Add(p1);
+                        newPanel.Width = containerPanel.ActualWidth;
+                        newPanel.Height = containerPanel.ActualHeight;
+                        newPanel.Name = "frontPanel";
+                        newPanel.Animate = false;
+                        newPanel.Animations.Clear();
+                        containerPanel.Children.Add(newPanel);
 
                         PanelA1.EndInit();
                         PanelA2.EndInit();
@@ -469,26 +469,26 @@ namespace GalraRel.Screensaver.View
                         Panel.SetZIndex(PanelB0, 1);
                         PanelB1.BeginInit();
                         ClearPanel(PanelB1);
-                        NewsPanelB p2 = null;
-                        p2 = new NewsPanelB(ViewModel, localArticles[7]);
-                        p2.Name = "bottomPanel1";
-                        p2.Animate = false;
-                        p2.Animations.Clear();
-                        p2.Width = PanelB1.ActualWidth;
-                        p2.Height = PanelB1.ActualHeight;
-                        PanelB1.Children.Add(p2);
+                        NewsPanelB newB1 = null;
+                        newB1 = new NewsPanelB(ViewModel, localArticles[7]);
+                        newB1.Name = "bottomPanel1";
+                        newB1.Animate = false;
+                        newB1.Animations.Clear();
+                        newB1.Width = PanelB1.ActualWidth;
+                        newB1.Height = PanelB1.ActualHeight;
+                        PanelB1.Children.Add(newB1);
                         PanelB1.EndInit();
 
                         PanelB2.BeginInit();
                         ClearPanel(PanelB2);
-                        NewsPanelB p3 = null;
-                        p3 = new NewsPanelB(ViewModel, localArticles[6]);
-                        p3.Name = "bottomPanel2";
-                        p3.Animate = false;
-                        p3.Animations.Clear();
-                        p3.Width = PanelB2.ActualWidth;
-                        p3.Height = PanelB2.ActualHeight;
-                        PanelB2.Children.Add(p3);
+                        NewsPanelB newB2 = null;
+                        newB2 = new NewsPanelB(ViewModel, localArticles[6]);
+                        newB2.Name = "bottomPanel2";
+                        newB2.Animate = false;
+                        newB2.Animations.Clear();
+                        newB2.Width = PanelB2.ActualWidth;
+                        newB2.Height = PanelB2.ActualHeight;
+                        PanelB2.Children.Add(newB2);
                         PanelB2.EndInit();
 
                         Panel.SetZIndex(PanelC1, 1);
@@ -499,36 +499,36 @@ namespace GalraRel.Screensaver.View
                         Panel.SetZIndex(PanelC4, 0);
                         PanelC1.BeginInit();
                         ClearPanel(PanelC1);
-                        NewsPanelC p4 = null;
-                        p4 = new NewsPanelC(ViewModel, localArticles[5]);
-                        p4.Name = "leftPanel1";
-                        p4.Animate = false;
-                        p4.Animations.Clear();
-                        p4.Width = PanelC1.ActualWidth;
-                        p4.Height = PanelC1.ActualHeight;
-                        PanelC1.Children.Add(p4);
+                        NewsPanelC newC1 = null;
+                        newC1 = new NewsPanelC(ViewModel, localArticles[5]);
+                        newC1.Name = "leftPanel1";
+                        newC1.Animate = false;
+                        newC1.Animations.Clear();
+                        newC1.Width = PanelC1.ActualWidth;
+                        newC1.Height = PanelC1.ActualHeight;
+                        PanelC1.Children.Add(newC1);
                         PanelC1.EndInit();
 
                         PanelC2.BeginInit();
                         ClearPanel(PanelC2);
-                        NewsPanelC p5 = new NewsPanelC(ViewModel, localArticles[4]);
-                        p5.Name = "leftPanel2";
-                        p5.Animate = false;
-                        p5.Animations.Clear();
-                        p5.Width = PanelC2.ActualWidth;
-                        p5.Height = PanelC2.ActualHeight;
-                        PanelC2.Children.Add(p5);
+                        NewsPanelC newC2 = new NewsPanelC(ViewModel, localArticles[4]);
+                        newC2.Name = "leftPanel2";
+                        newC2.Animate = false;
+                        newC2.Animations.Clear();
+                        newC2.Width = PanelC2.ActualWidth;
+                        newC2.Height = PanelC2.ActualHeight;
+                        PanelC2.Children.Add(newC2);
                         PanelC2.EndInit();
 
                         PanelC3.BeginInit();
                         ClearPanel(PanelC3);
-                        NewsPanelC p6 = new NewsPanelC(ViewModel, localArticles[3]);
-                        p6.Name = "leftPanel3";
-                        p6.Animate = false;
-                        p6.Animations.Clear();
-                        p6.Width = PanelC3.ActualWidth;
-                        p6.Height = PanelC3.ActualHeight;
-                        PanelC3.Children.Add(p6);
+                        NewsPanelC newC3 = new NewsPanelC(ViewModel, localArticles[3]);
+                        newC3.Name = "leftPanel3";
+                        newC3.Animate = false;
+                        newC3.Animations.Clear();
+                        newC3.Width = PanelC3.ActualWidth;
+                        newC3.Height = PanelC3.ActualHeight;
+                        PanelC3.Children.Add(newC3);
                         PanelC3.EndInit();
 
                         Panel.SetZIndex(PanelD1, 1);
@@ -539,36 +539,36 @@ namespace GalraRel.Screensaver.View
                         Panel.SetZIndex(PanelD4, 0);
                         PanelD1.BeginInit();
                         ClearPanel(PanelD1);
-                        NewsPanelC p7 = null;
-                        p7 = new NewsPanelC(ViewModel, localArticles[2]);
-                        p7.Name = "rightPanel1";
-                        p7.Animate = false;
-                        p7.Animations.Clear();
-                        p7.Width = PanelD1.ActualWidth;
-                        p7.Height = PanelD1.ActualHeight;
-                        PanelD1.Children.Add(p7);
+                        NewsPanelC newD1 = null;
+                        newD1 = new NewsPanelC(ViewModel, localArticles[2]);
+                        newD1.Name = "rightPanel1";
+                        newD1.Animate = false;
+                        newD1.Animations.Clear();
+                        newD1.Width = PanelD1.ActualWidth;
+                        newD1.Height = PanelD1.ActualHeight;
+                        PanelD1.Children.Add(newD1);
                         PanelD1.EndInit();
 
                         PanelD2.BeginInit();
                         ClearPanel(PanelD2);
-                        NewsPanelC p8 = new NewsPanelC(ViewModel, localArticles[1]);
-                        p8.Name = "rightPanel2";
-                        p8.Animate = false;
-                        p8.Animations.Clear();
-                        p8.Width = PanelD2.ActualWidth;
-                        p8.Height = PanelD2.ActualHeight;
-                        PanelD2.Children.Add(p8);
+                        NewsPanelC newD2 = new NewsPanelC(ViewModel, localArticles[1]);
+                        newD2.Name = "rightPanel2";
+                        newD2.Animate = false;
+                        newD2.Animations.Clear();
+                        newD2.Width = PanelD2.ActualWidth;
+                        newD2.Height = PanelD2.ActualHeight;
+                        PanelD2.Children.Add(newD2);
                         PanelD2.EndInit();
 
                         PanelD3.BeginInit();
                         ClearPanel(PanelD3);
-                        NewsPanelC p9 = new NewsPanelC(ViewModel, localArticles[0]);
-                        p9.Name = "rightPanel3";
-                        p9.Animate = false;
-                        p9.Animations.Clear();
-                        p9.Width = PanelD3.ActualWidth;
-                        p9.Height = PanelD3.ActualHeight;
-                        PanelD3.Children.Add(p9);
+                        NewsPanelC newD3 = new NewsPanelC(ViewModel, localArticles[0]);
+                        newD3.Name = "rightPanel3";
+                        newD3.Animate = false;
+                        newD3.Animations.Clear();
+                        newD3.Width = PanelD3.ActualWidth;
+                        newD3.Height = PanelD3.ActualHeight;
+                        PanelD3.Children.Add(newD3);
                         PanelD3.EndInit();
                     }
                 }
@@ -652,16 +652,16 @@ namespace GalraRel.Screensaver.View
                         {
                             PanelB0.BeginInit();
                             PanelB2.BeginInit();
-                            NewsPanelB p0 = null;
-                            p0 = new NewsPanelB(ViewModel, localArticles[5]);
-                            p0.Name = "bottomPanel0";
-                            p0.Animations.Add(NewsPanelB.AnimationEnum.FadeOut);
-                            p0.OnFirstAnimationFinished = OnPanelBFirstAnimationFinished;
-                            p0.Width = PanelB2.ActualWidth;
-                            p0.Height = PanelB2.ActualHeight;
+                            NewsPanelB newB0 = null;
+                            newB0 = new NewsPanelB(ViewModel, localArticles[5]);
+                            newB0.Name = "bottomPanel0";
+                            newB0.Animations.Add(NewsPanelB.AnimationEnum.FadeOut);
+                            newB0.OnFirstAnimationFinished = OnPanelBFirstAnimationFinished;
+                            newB0.Width = PanelB2.ActualWidth;
+                            newB0.Height = PanelB2.ActualHeight;
                             ClearPanel(PanelB2);
                             ClearPanel(PanelB0);
-                            PanelB0.Children.Add(p0);
+                            PanelB0.Children.Add(newB0);
                             PanelB2.EndInit();
                             PanelB0.EndInit();
                         }
@@ -691,16 +691,16 @@ namespace GalraRel.Screensaver.View
             {
                 if (localArticles.Count >= Globals.ViewArticleCountPortrait)
                 {
-                    NewsPanelB p1 = null;
+                    NewsPanelB newB2 = null;
                     PanelB2.BeginInit();
                     ClearPanel(PanelB2);
-                    p1 = new NewsPanelB(ViewModel, localArticles[6]);
-                    p1.Name = "bottomPanel2";
-                    p1.Animations.Add(NewsPanelB.AnimationEnum.SlideRight);
-                    p1.Width = PanelB2.ActualWidth;
-                    p1.Height = PanelB2.ActualHeight;
-                    p1.OnSecondAnimationFinished = OnPanelBSecondAnimationFinished;
-                    PanelB2.Children.Add(p1);
+                    newB2 = new NewsPanelB(ViewModel, localArticles[6]);
+                    newB2.Name = "bottomPanel2";
+                    newB2.Animations.Add(NewsPanelB.AnimationEnum.SlideRight);
+                    newB2.Width = PanelB2.ActualWidth;
+                    newB2.Height = PanelB2.ActualHeight;
+                    newB2.OnSecondAnimationFinished = OnPanelBSecondAnimationFinished;
+                    PanelB2.Children.Add(newB2);
                     PanelB2.EndInit();
                 }
             }
@@ -715,16 +715,16 @@ namespace GalraRel.Screensaver.View
             {
                 if (localArticles.Count >= Globals.ViewArticleCountPortrait)
                 {
-                    NewsPanelB p2 = null;
+                    NewsPanelB newB1 = null;
                     PanelB1.BeginInit();
                     ClearPanel(PanelB1);
-                    p2 = new NewsPanelB(ViewModel, localArticles[7]);
-                    p2.Name = "bottomPanel1";
-                    p2.Animations.Add(NewsPanelB.AnimationEnum.FadeIn);
-                    p2.Width = PanelB1.ActualWidth;
-                    p2.Height = PanelB1.ActualHeight;
-                    p2.OnThirdAnimationFinished = OnPanelBThirdAnimationFinished;
-                    PanelB1.Children.Add(p2);
+                    newB1 = new NewsPanelB(ViewModel, localArticles[7]);
+                    newB1.Name = "bottomPanel1";
+                    newB1.Animations.Add(NewsPanelB.AnimationEnum.FadeIn);
+                    newB1.Width = PanelB1.ActualWidth;
+                    newB1.Height = PanelB1.ActualHeight;
+                    newB1.OnThirdAnimationFinished = OnPanelBThirdAnimationFinished;
+                    PanelB1.Children.Add(newB1);
                     PanelB1.EndInit();
                 }
             }
@@ -742,15 +742,15 @@ namespace GalraRel.Screensaver.View
                 {
                     PanelD3.BeginInit();
                     PanelD4.BeginInit();
-                    var ar = new NewsPanelC(ViewModel, (PanelD3.Children[0] as NewsPanelC)._article);
-                    ar.Name = "rightPanel4";
-                    ar.Animations.Add(NewsPanelC.AnimationEnum.FadeOut);
-                    ar.OnFadeOutCompleted = OnPanelDFirstAnimationFinished;
-                    ar.Width = PanelD4.ActualWidth;
-                    ar.Height = PanelD4.ActualHeight;
+                    var newD4 = new NewsPanelC(ViewModel, (PanelD3.Children[0] as NewsPanelC)._article);
+                    newD4.Name = "rightPanel4";
+                    newD4.Animations.Add(NewsPanelC.AnimationEnum.FadeOut);
+                    newD4.OnFadeOutCompleted = OnPanelDFirstAnimationFinished;
+                    newD4.Width = PanelD4.ActualWidth;
+                    newD4.Height = PanelD4.ActualHeight;
                     ClearPanel(PanelD3);
                     ClearPanel(PanelD4);
-                    PanelD4.Children.Add(ar);
+                    PanelD4.Children.Add(newD4);
                     PanelD3.EndInit();
                     PanelD4.EndInit();
                 }
@@ -774,15 +774,15 @@ namespace GalraRel.Screensaver.View
                 {
                     PanelC3.BeginInit();
                     PanelC4.BeginInit();
-                    var ar = new NewsPanelC(ViewModel, (PanelC3.Children[0] as NewsPanelC)._article);
-                    ar.Name = "rightPanel4";
-                    ar.Animations.Add(NewsPanelC.AnimationEnum.FadeOut);
-                    ar.OnFadeOutCompleted = OnPanelCFirstAnimationFinished;
-                    ar.Width = PanelC4.ActualWidth;
-                    ar.Height = PanelC4.ActualHeight;
+                    var newC4 = new NewsPanelC(ViewModel, (PanelC3.Children[0] as NewsPanelC)._article);
+                    newC4.Name = "rightPanel4";
+                    newC4.Animations.Add(NewsPanelC.AnimationEnum.FadeOut);
+                    newC4.OnFadeOutCompleted = OnPanelCFirstAnimationFinished;
+                    newC4.Width = PanelC4.ActualWidth;
+                    newC4.Height = PanelC4.ActualHeight;
                     ClearPanel(PanelC3);
                     ClearPanel(PanelC4);
-                    PanelC4.Children.Add(ar);
+                    PanelC4.Children.Add(newC4);
                     PanelC3.EndInit();
                     PanelC4.EndInit();
                 }
@@ -813,30 +813,30 @@ namespace GalraRel.Screensaver.View
                     PanelD2.BeginInit();
                     PanelD3.BeginInit();
                     ClearPanel(PanelD2);
-                    NewsPanelC p8 = null;
+                    NewsPanelC newD2 = null;
                     // Monitor locks are re-entrant, so taking LocalArticlesLock again on the same
                     // thread does not block.
                     lock (LocalArticlesLock)
                     {
-                        p8 = new NewsPanelC(ViewModel, localArticles[1]);
+                        newD2 = new NewsPanelC(ViewModel, localArticles[1]);
                     }
-                    p8.Name = "rightPanel2";
-                    p8.Animations.Add(NewsPanelC.AnimationEnum.SlideDown);
-                    p8.Width = PanelD2.ActualWidth;
-                    p8.Height = PanelD2.ActualHeight;
-                    PanelD2.Children.Add(p8);
+                    newD2.Name = "rightPanel2";
+                    newD2.Animations.Add(NewsPanelC.AnimationEnum.SlideDown);
+                    newD2.Width = PanelD2.ActualWidth;
+                    newD2.Height = PanelD2.ActualHeight;
+                    PanelD2.Children.Add(newD2);
                     ClearPanel(PanelD3);
-                    NewsPanelC p9 = null;
+                    NewsPanelC newD3 = null;
                     lock (LocalArticlesLock)
                     {
-                        p9 = new NewsPanelC(ViewModel, localArticles[0]);
+                        newD3 = new NewsPanelC(ViewModel, localArticles[0]);
                     }
-                    p9.Name = "rightPanel3";
-                    p9.Animations.Add(NewsPanelC.AnimationEnum.SlideDown);
-                    p9.OnSlideDownCompleted = OnPanelDSecondAnimationFinished;
-                    p9.Width = PanelD3.ActualWidth;
-                    p9.Height = PanelD3.ActualHeight;
-                    PanelD3.Children.Add(p9);
+                    newD3.Name = "rightPanel3";
+                    newD3.Animations.Add(NewsPanelC.AnimationEnum.SlideDown);
+                    newD3.OnSlideDownCompleted = OnPanelDSecondAnimationFinished;
+                    newD3.Width = PanelD3.ActualWidth;
+                    newD3.Height = PanelD3.ActualHeight;
+                    PanelD3.Children.Add(newD3);
 
                     PanelD2.EndInit();
                     PanelD3.EndInit();
@@ -855,14 +855,14 @@ namespace GalraRel.Screensaver.View
                 {
                     PanelD1.BeginInit();
                     ClearPanel(PanelD1);
-                    NewsPanelC p7 = null;
-                    p7 = new NewsPanelC(ViewModel, localArticles[2]);
-                    p7.Name = "rightPanel1";
-                    p7.Animations.Add(NewsPanelC.AnimationEnum.FadeIn);
-                    p7.OnFadeInCompleted = OnPanelDThirdAnimationFinished;
-                    p7.Width = PanelD1.ActualWidth;
-                    p7.Height = PanelD1.ActualHeight;
-                    PanelD1.Children.Add(p7);
+                    NewsPanelC newD1 = null;
+                    newD1 = new NewsPanelC(ViewModel, localArticles[2]);
+                    newD1.Name = "rightPanel1";
+                    newD1.Animations.Add(NewsPanelC.AnimationEnum.FadeIn);
+                    newD1.OnFadeInCompleted = OnPanelDThirdAnimationFinished;
+                    newD1.Width = PanelD1.ActualWidth;
+                    newD1.Height = PanelD1.ActualHeight;
+                    PanelD1.Children.Add(newD1);
                     PanelD1.EndInit();
                 }
             }
@@ -888,28 +888,28 @@ namespace GalraRel.Screensaver.View
                     PanelC2.BeginInit();
                     PanelC3.BeginInit();
                     ClearPanel(PanelC2);
-                    NewsPanelC p8 = null;
+                    NewsPanelC newC2 = null;
                     lock (LocalArticlesLock)
                     {
-                        p8 = new NewsPanelC(ViewModel, localArticles[4]);
+                        newC2 = new NewsPanelC(ViewModel, localArticles[4]);
                     }
-                    p8.Name = "rightPanel2";
-                    p8.Animations.Add(NewsPanelC.AnimationEnum.SlideDown);
-                    p8.Width = PanelC2.ActualWidth;
-                    p8.Height = PanelC2.ActualHeight;
-                    PanelC2.Children.Add(p8);
+                    newC2.Name = "rightPanel2";
+                    newC2.Animations.Add(NewsPanelC.AnimationEnum.SlideDown);
+                    newC2.Width = PanelC2.ActualWidth;
+                    newC2.Height = PanelC2.ActualHeight;
+                    PanelC2.Children.Add(newC2);
                     ClearPanel(PanelC3);
-                    NewsPanelC p9 = null;
+                    NewsPanelC newC3 = null;
                     lock (LocalArticlesLock)
                     {
-                        p9 = new NewsPanelC(ViewModel, localArticles[3]);
+                        newC3 = new NewsPanelC(ViewModel, localArticles[3]);
                     }
-                    p9.Name = "rightPanel3";
-                    p9.Animations.Add(NewsPanelC.AnimationEnum.SlideDown);
-                    p9.OnSlideDownCompleted = OnPanelCSecondAnimationFinished;
-                    p9.Width = PanelC3.ActualWidth;
-                    p9.Height = PanelC3.ActualHeight;
-                    PanelC3.Children.Add(p9);
+                    newC3.Name = "rightPanel3";
+                    newC3.Animations.Add(NewsPanelC.AnimationEnum.SlideDown);
+                    newC3.OnSlideDownCompleted = OnPanelCSecondAnimationFinished;
+                    newC3.Width = PanelC3.ActualWidth;
+                    newC3.Height = PanelC3.ActualHeight;
+                    PanelC3.Children.Add(newC3);
 
                     PanelC2.EndInit();
                     PanelC3.EndInit();
@@ -928,14 +928,14 @@ namespace GalraRel.Screensaver.View
                 {
                     PanelC1.BeginInit();
                     ClearPanel(PanelC1);
-                    NewsPanelC p7 = null;
-                    p7 = new NewsPanelC(ViewModel, localArticles[5]);
-                    p7.Name = "rightPanel1";
-                    p7.Animations.Add(NewsPanelC.AnimationEnum.FadeIn);
-                    p7.OnFadeInCompleted = OnPanelCThirdAnimationFinished;
-                    p7.Width = PanelC1.ActualWidth;
-                    p7.Height = PanelC1.ActualHeight;
-                    PanelC1.Children.Add(p7);
+                    NewsPanelC newC1 = null;
+                    newC1 = new NewsPanelC(ViewModel, localArticles[5]);
+                    newC1.Name = "rightPanel1";
+                    newC1.Animations.Add(NewsPanelC.AnimationEnum.FadeIn);
+                    newC1.OnFadeInCompleted = OnPanelCThirdAnimationFinished;
+                    newC1.Width = PanelC1.ActualWidth;
+                    newC1.Height = PanelC1.ActualHeight;
+                    PanelC1.Children.Add(newC1);
                     PanelC1.EndInit();
                 }
             }
@@ -1101,15 +1101,15 @@ namespace GalraRel.Screensaver.View
             ClearPanel(containerPanel);
 
             // Create new panel to display
-            var p1 = new NewsPanelA(ViewModel, art);
+            var newPanel = new NewsPanelA(ViewModel, art);
             // Only the incoming tile has the finish callback, so each new article starts the B, C
             // and D chain once.
-            p1.OnAnimationFinished = OnPanelAAnimationFinished;
-            p1.Width = containerPanel.ActualWidth;
-            p1.Height = containerPanel.ActualHeight;
-            p1.Name = "frontPanel";
-            p1.Animations.Add(NewsPanelA.AnimationEnum.SlideIn);
-            containerPanel.Children.Add(p1);
+            newPanel.OnAnimationFinished = OnPanelAAnimationFinished;
+            newPanel.Width = containerPanel.ActualWidth;
+            newPanel.Height = containerPanel.ActualHeight;
+            newPanel.Name = "frontPanel";
+            newPanel.Animations.Add(NewsPanelA.AnimationEnum.SlideIn);
+            containerPanel.Children.Add(newPanel);
         }
 
         private void fadeOutBanner_Completed(object sender, EventArgs e)
