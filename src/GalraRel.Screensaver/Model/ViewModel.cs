@@ -40,42 +40,42 @@ namespace GalraRel.Screensaver.Model
                 // backing field with no null check. Each brush is frozen so it can be read from
                 // threads other than the one that created it.
                 ShareHoverColor = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FF0CAC0C")));
-                ((SolidColorBrush)ShareHoverColor).Freeze();
+                ShareHoverColor.Freeze();
 
                 BGColorDark = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FF076707")));
-                ((SolidColorBrush)BGColorDark).Freeze();
+                BGColorDark.Freeze();
 
                 BGColorLight = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FF0CAC0C")));
-                ((SolidColorBrush)BGColorLight).Freeze();
+                BGColorLight.Freeze();
 
                 FGColorDark = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FF004DB3")));
-                ((SolidColorBrush)FGColorDark).Freeze();
+                FGColorDark.Freeze();
 
                 CounterColorDark = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FFEF2020")));
-                ((SolidColorBrush)CounterColorDark).Freeze();
+                CounterColorDark.Freeze();
 
                 CounterColorLight = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FFF24848")));
-                ((SolidColorBrush)CounterColorLight).Freeze();
+                CounterColorLight.Freeze();
             }
             else
             {
                 ShareHoverColor = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FFE01C44")));
-                ((SolidColorBrush)ShareHoverColor).Freeze();
+                ShareHoverColor.Freeze();
 
                 BGColorDark = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FF9C142F")));
-                ((SolidColorBrush)BGColorDark).Freeze();
+                BGColorDark.Freeze();
 
                 BGColorLight = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FFE01C44")));
-                ((SolidColorBrush)BGColorLight).Freeze();
+                BGColorLight.Freeze();
 
                 FGColorDark = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FF004DB3")));
-                ((SolidColorBrush)FGColorDark).Freeze();
+                FGColorDark.Freeze();
 
                 CounterColorDark = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FFEF2020")));
-                ((SolidColorBrush)CounterColorDark).Freeze();
+                CounterColorDark.Freeze();
 
                 CounterColorLight = new SolidColorBrush((Color)(ColorConverter.ConvertFromString("#FFF24848")));
-                ((SolidColorBrush)CounterColorLight).Freeze();
+                CounterColorLight.Freeze();
             }
         }
 

@@ -145,7 +145,7 @@ namespace GalraRel.Screensaver.View
             // Each of the three animations lasts half of Globals.AnimationLength.
             animation.Duration = TimeSpan.FromMilliseconds(Model.Globals.AnimationLength / 2);
 
-            Storyboard.SetTarget(animation, ((UserControl)this));
+            Storyboard.SetTarget(animation, this);
             Storyboard.SetTargetProperty(animation, new PropertyPath(UserControl.MarginProperty));
 
             var sb = new Storyboard();
@@ -156,7 +156,7 @@ namespace GalraRel.Screensaver.View
 
         private void slideRight_Completed(object sender, EventArgs e)
         {
-            if (OnSecondAnimationFinished != null) OnSecondAnimationFinished((object)this, new EventArgs());
+            if (OnSecondAnimationFinished != null) OnSecondAnimationFinished(this, new EventArgs());
         }
 
         public void FadeOut()
@@ -166,7 +166,7 @@ namespace GalraRel.Screensaver.View
             animation.To = 0.0;
             animation.Duration = TimeSpan.FromMilliseconds(Model.Globals.AnimationLength / 2);
 
-            Storyboard.SetTarget(animation, (UIElement)this);
+            Storyboard.SetTarget(animation, this);
             Storyboard.SetTargetProperty(animation, new PropertyPath(UserControl.OpacityProperty));
 
             var sb = new Storyboard();
@@ -187,7 +187,7 @@ namespace GalraRel.Screensaver.View
             animation.To = 1.0;
             animation.Duration = TimeSpan.FromMilliseconds(Model.Globals.AnimationLength / 2);
 
-            Storyboard.SetTarget(animation, (UIElement)this);
+            Storyboard.SetTarget(animation, this);
             Storyboard.SetTargetProperty(animation, new PropertyPath(UserControl.OpacityProperty));
             var sb = new Storyboard();
             sb.Children.Add(animation);
@@ -205,7 +205,7 @@ namespace GalraRel.Screensaver.View
             // it ran.
             Visibility = Visibility.Visible;
             Panel.SetZIndex(this, 1);
-            if (OnThirdAnimationFinished != null) OnThirdAnimationFinished((object)this, new EventArgs());
+            if (OnThirdAnimationFinished != null) OnThirdAnimationFinished(this, new EventArgs());
         }
 
         private void fadeout_Completed(object sender, EventArgs e)
@@ -214,7 +214,7 @@ namespace GalraRel.Screensaver.View
             // clicks.
             Visibility = Visibility.Collapsed;
             Panel.SetZIndex(this, 0);
-            if (OnFirstAnimationFinished != null) OnFirstAnimationFinished((object)this, new EventArgs());
+            if (OnFirstAnimationFinished != null) OnFirstAnimationFinished(this, new EventArgs());
         }
 
         private void _NewsPanelB_Loaded(object sender, RoutedEventArgs e)

@@ -168,7 +168,7 @@ namespace GalraRel.Screensaver.View
                 TopGrid.ColumnDefinitions[i].Width = (GridLength)gridLengthConverter.ConvertFrom(ViewModel.TopGridWidths[i]);
             }
 
-            LogoGrid.Background = (Brush)ViewModel.LogoBackground;
+            LogoGrid.Background = ViewModel.LogoBackground;
 
             BannerImage.Visibility = Visibility.Visible;
             BannerImage.Opacity = 1;
