@@ -300,7 +300,6 @@ namespace GalraRel.Screensaver.Model
                                 if (CheckImageHeader(ar.largeImage))
                                 {
                                     WebRequest req = WebRequest.CreateDefault(new Uri(ar.largeImage));
-                                    req.Timeout = Globals.WebRequestResponseTimeout;
                                     req.ContentType = "image/jpeg";
                                     req.Timeout = Globals.WebRequestResponseTimeout;
                                     using (WebResponse res = req.GetResponse())

@@ -105,12 +105,6 @@ namespace GalraRel.Screensaver.View
             fadeIn.From = 0;
             fadeIn.To = 1;
             fadeIn.Duration = TimeSpan.FromMilliseconds(Globals.AnimationLength / 2);
-            DoubleAnimation fadeOut = new DoubleAnimation();
-            fadeOut.From = 1;
-            fadeOut.To = 0;
-            fadeOut.Duration = TimeSpan.FromMilliseconds(Globals.AnimationLength / 2);
-            Storyboard.SetTarget(fadeIn, sharePanel);
-            Storyboard.SetTargetProperty(fadeIn, new PropertyPath(UIElement.OpacityProperty));
             Storyboard.SetTarget(fadeIn, sharePanel);
             Storyboard.SetTargetProperty(fadeIn, new PropertyPath(UIElement.OpacityProperty));
             Storyboard storyboard = new Storyboard();

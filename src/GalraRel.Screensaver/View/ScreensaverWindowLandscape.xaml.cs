@@ -532,8 +532,7 @@ namespace GalraRel.Screensaver.View
 
                         PanelB1.BeginInit();
                         ClearPanel(PanelB1);
-                        NewsPanelB newB1 = null; ;
-                        newB1 = new NewsPanelB(ViewModel, localArticles[6]);
+                        NewsPanelB newB1 = new NewsPanelB(ViewModel, localArticles[6]);
 
 
                         newB1.Name = "bottomPanel1";
@@ -548,8 +547,7 @@ namespace GalraRel.Screensaver.View
 
                         PanelB2.BeginInit();
                         ClearPanel(PanelB2);
-                        NewsPanelB newB2 = null; ;
-                        newB2 = new NewsPanelB(ViewModel, localArticles[5]);
+                        NewsPanelB newB2 = new NewsPanelB(ViewModel, localArticles[5]);
 
                         newB2.Name = "bottomPanel2";
                         newB2.Animate = false;
@@ -577,8 +575,7 @@ namespace GalraRel.Screensaver.View
 
                         PanelC1.BeginInit();
                         ClearPanel(PanelC1);
-                        NewsPanelC newC1 = null;
-                        newC1 = new NewsPanelC(ViewModel, localArticles[4]);
+                        NewsPanelC newC1 = new NewsPanelC(ViewModel, localArticles[4]);
 
 
                         newC1.Name = "rightPanel1";
@@ -593,8 +590,7 @@ namespace GalraRel.Screensaver.View
 
                         PanelC2.BeginInit();
                         ClearPanel(PanelC2);
-                        NewsPanelC newC2 = null; ;
-                        newC2 = new NewsPanelC(ViewModel, localArticles[3]);
+                        NewsPanelC newC2 = new NewsPanelC(ViewModel, localArticles[3]);
 
                         newC2.Name = "rightPanel2";
                         newC2.Animate = false;
@@ -611,8 +607,7 @@ namespace GalraRel.Screensaver.View
 
                         PanelC3.BeginInit();
                         ClearPanel(PanelC3);
-                        NewsPanelC newC3 = null; ;
-                        newC3 = new NewsPanelC(ViewModel, localArticles[2]);
+                        NewsPanelC newC3 = new NewsPanelC(ViewModel, localArticles[2]);
 
                         newC3.Name = "rightPanel3";
                         newC3.Animate = false;
@@ -627,8 +622,7 @@ namespace GalraRel.Screensaver.View
 
                         PanelC4.BeginInit();
                         ClearPanel(PanelC4);
-                        NewsPanelC newC4 = null; ;
-                        newC4 = new NewsPanelC(ViewModel, localArticles[1]);
+                        NewsPanelC newC4 = new NewsPanelC(ViewModel, localArticles[1]);
 
                         newC4.Name = "rightPanel4";
                         newC4.Animate = false;
@@ -643,8 +637,7 @@ namespace GalraRel.Screensaver.View
 
                         PanelC5.BeginInit();
                         ClearPanel(PanelC5);
-                        NewsPanelC newC5 = null; ;
-                        newC5 = new NewsPanelC(ViewModel, localArticles[0]);
+                        NewsPanelC newC5 = new NewsPanelC(ViewModel, localArticles[0]);
 
                         newC5.Name = "rightPanel5";
                         newC5.Animate = false;
@@ -708,11 +701,10 @@ namespace GalraRel.Screensaver.View
                             PanelB0.BeginInit();
                             PanelB2.BeginInit();
 
-                            NewsPanelB newB0 = null;
                             // After a shift, the story B2 showed at index 5 now sits at index 4.
                             // Building B0 from index 4 lets the story B2 already showed fade out
                             // over it.
-                            newB0 = new NewsPanelB(ViewModel, localArticles[4]);
+                            NewsPanelB newB0 = new NewsPanelB(ViewModel, localArticles[4]);
                     
 
                             newB0.Name = "bottomPanel0";
@@ -788,8 +780,7 @@ namespace GalraRel.Screensaver.View
 
                     PanelB1.BeginInit();
                     ClearPanel(PanelB1);
-                    NewsPanelB newB1 = null;
-                    newB1 = new NewsPanelB(ViewModel, localArticles[6]);
+                    NewsPanelB newB1 = new NewsPanelB(ViewModel, localArticles[6]);
                     newB1.Name = "bottomPanel1";
                     newB1.Animations.Add(NewsPanelB.AnimationEnum.FadeIn);
 
@@ -872,8 +863,7 @@ namespace GalraRel.Screensaver.View
                     PanelC5.BeginInit();
 
                     ClearPanel(PanelC2);
-                    NewsPanelC newC2 = null;
-                    newC2 = new NewsPanelC(ViewModel, localArticles[3]);
+                    NewsPanelC newC2 = new NewsPanelC(ViewModel, localArticles[3]);
 
                     newC2.Name = "rightPanel2";
                     newC2.Animations.Add(NewsPanelC.AnimationEnum.SlideDown);
@@ -887,8 +877,7 @@ namespace GalraRel.Screensaver.View
 
 
                     ClearPanel(PanelC3);
-                    NewsPanelC newC3 = null;
-                    newC3 = new NewsPanelC(ViewModel, localArticles[2]);
+                    NewsPanelC newC3 = new NewsPanelC(ViewModel, localArticles[2]);
                     newC3.Name = "rightPanel3";
                     newC3.Animations.Add(NewsPanelC.AnimationEnum.SlideDown);
 
@@ -901,8 +890,7 @@ namespace GalraRel.Screensaver.View
 
 
                     ClearPanel(PanelC4);
-                    NewsPanelC newC4 = null;
-                    newC4 = new NewsPanelC(ViewModel, localArticles[1]);
+                    NewsPanelC newC4 = new NewsPanelC(ViewModel, localArticles[1]);
                     newC4.Name = "rightPanel4";
                     newC4.Animations.Add(NewsPanelC.AnimationEnum.SlideDown);
 
@@ -914,8 +902,7 @@ namespace GalraRel.Screensaver.View
 
 
                     ClearPanel(PanelC5);
-                    NewsPanelC newC5 = null;
-                    newC5 = new NewsPanelC(ViewModel, localArticles[0]);
+                    NewsPanelC newC5 = new NewsPanelC(ViewModel, localArticles[0]);
                     newC5.Name = "rightPanel5";
                     newC5.Animations.Add(NewsPanelC.AnimationEnum.SlideDown);
                     newC5.OnSlideDownCompleted = OnPanelCSecondAnimationFinished;
@@ -945,8 +932,7 @@ namespace GalraRel.Screensaver.View
                 {
                     PanelC1.BeginInit();
                     ClearPanel(PanelC1);
-                    NewsPanelC newC1 = null;
-                    newC1 = new NewsPanelC(ViewModel, localArticles[4]);
+                    NewsPanelC newC1 = new NewsPanelC(ViewModel, localArticles[4]);
                     newC1.Name = "rightPanel1";
                     newC1.Animations.Add(NewsPanelC.AnimationEnum.FadeIn);
 

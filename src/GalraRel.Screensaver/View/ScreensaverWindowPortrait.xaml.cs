@@ -469,8 +469,7 @@ namespace GalraRel.Screensaver.View
                         Panel.SetZIndex(PanelB0, 1);
                         PanelB1.BeginInit();
                         ClearPanel(PanelB1);
-                        NewsPanelB newB1 = null;
-                        newB1 = new NewsPanelB(ViewModel, localArticles[7]);
+                        NewsPanelB newB1 = new NewsPanelB(ViewModel, localArticles[7]);
                         newB1.Name = "bottomPanel1";
                         newB1.Animate = false;
                         newB1.Animations.Clear();
@@ -481,8 +480,7 @@ namespace GalraRel.Screensaver.View
 
                         PanelB2.BeginInit();
                         ClearPanel(PanelB2);
-                        NewsPanelB newB2 = null;
-                        newB2 = new NewsPanelB(ViewModel, localArticles[6]);
+                        NewsPanelB newB2 = new NewsPanelB(ViewModel, localArticles[6]);
                         newB2.Name = "bottomPanel2";
                         newB2.Animate = false;
                         newB2.Animations.Clear();
@@ -499,8 +497,7 @@ namespace GalraRel.Screensaver.View
                         Panel.SetZIndex(PanelC4, 0);
                         PanelC1.BeginInit();
                         ClearPanel(PanelC1);
-                        NewsPanelC newC1 = null;
-                        newC1 = new NewsPanelC(ViewModel, localArticles[5]);
+                        NewsPanelC newC1 = new NewsPanelC(ViewModel, localArticles[5]);
                         newC1.Name = "leftPanel1";
                         newC1.Animate = false;
                         newC1.Animations.Clear();
@@ -539,8 +536,7 @@ namespace GalraRel.Screensaver.View
                         Panel.SetZIndex(PanelD4, 0);
                         PanelD1.BeginInit();
                         ClearPanel(PanelD1);
-                        NewsPanelC newD1 = null;
-                        newD1 = new NewsPanelC(ViewModel, localArticles[2]);
+                        NewsPanelC newD1 = new NewsPanelC(ViewModel, localArticles[2]);
                         newD1.Name = "rightPanel1";
                         newD1.Animate = false;
                         newD1.Animations.Clear();
@@ -652,8 +648,7 @@ namespace GalraRel.Screensaver.View
                         {
                             PanelB0.BeginInit();
                             PanelB2.BeginInit();
-                            NewsPanelB newB0 = null;
-                            newB0 = new NewsPanelB(ViewModel, localArticles[5]);
+                            NewsPanelB newB0 = new NewsPanelB(ViewModel, localArticles[5]);
                             newB0.Name = "bottomPanel0";
                             newB0.Animations.Add(NewsPanelB.AnimationEnum.FadeOut);
                             newB0.OnFirstAnimationFinished = OnPanelBFirstAnimationFinished;
@@ -855,8 +850,7 @@ namespace GalraRel.Screensaver.View
                 {
                     PanelD1.BeginInit();
                     ClearPanel(PanelD1);
-                    NewsPanelC newD1 = null;
-                    newD1 = new NewsPanelC(ViewModel, localArticles[2]);
+                    NewsPanelC newD1 = new NewsPanelC(ViewModel, localArticles[2]);
                     newD1.Name = "rightPanel1";
                     newD1.Animations.Add(NewsPanelC.AnimationEnum.FadeIn);
                     newD1.OnFadeInCompleted = OnPanelDThirdAnimationFinished;
@@ -928,8 +922,7 @@ namespace GalraRel.Screensaver.View
                 {
                     PanelC1.BeginInit();
                     ClearPanel(PanelC1);
-                    NewsPanelC newC1 = null;
-                    newC1 = new NewsPanelC(ViewModel, localArticles[5]);
+                    NewsPanelC newC1 = new NewsPanelC(ViewModel, localArticles[5]);
                     newC1.Name = "rightPanel1";
                     newC1.Animations.Add(NewsPanelC.AnimationEnum.FadeIn);
                     newC1.OnFadeInCompleted = OnPanelCThirdAnimationFinished;
