@@ -236,7 +236,7 @@ namespace GalraRel.Screensaver.View
                     return;
                 }
 
-                article returnedArticle = localArticles[0];
+                article oldestArticle = localArticles[0];
                 for (int i = 1; i < localArticles.Count; ++i)
                 {
                     localArticles[i - 1] = localArticles[i];
@@ -245,7 +245,7 @@ namespace GalraRel.Screensaver.View
                 localArticles[Globals.ViewArticleCountLandscape - 1] = ar;
                 // Dispose runs only after the oldest article has left the list, so no slot still
                 // refers to it.
-                returnedArticle.Dispose();
+                oldestArticle.Dispose();
             }
         }
 
