@@ -74,19 +74,19 @@ namespace GalraRel.Screensaver.View
             if (Globals.IsUpdateEnabled)
             {
                 UpdateGrid.Visibility = Visibility.Visible;
-                GridLengthConverter gl = new GridLengthConverter();
-                FirstColumn.Width = (GridLength)gl.ConvertFrom("0");
-                UpdateColumn.Width = (GridLength)gl.ConvertFrom("2*");
-                LastColumn.Width = (GridLength)gl.ConvertFrom("0");
+                GridLengthConverter gridLengthConverter = new GridLengthConverter();
+                FirstColumn.Width = (GridLength)gridLengthConverter.ConvertFrom("0");
+                UpdateColumn.Width = (GridLength)gridLengthConverter.ConvertFrom("2*");
+                LastColumn.Width = (GridLength)gridLengthConverter.ConvertFrom("0");
                 CheckForUpdates();
             }
             else
             {
                 UpdateGrid.Visibility = Visibility.Hidden;
-                GridLengthConverter gl1 = new GridLengthConverter();
-                FirstColumn.Width = (GridLength)gl1.ConvertFrom("1.5*");
-                UpdateColumn.Width = (GridLength)gl1.ConvertFrom("0");
-                LastColumn.Width = (GridLength)gl1.ConvertFrom("1*");
+                GridLengthConverter gridLengthConverter = new GridLengthConverter();
+                FirstColumn.Width = (GridLength)gridLengthConverter.ConvertFrom("1.5*");
+                UpdateColumn.Width = (GridLength)gridLengthConverter.ConvertFrom("0");
+                LastColumn.Width = (GridLength)gridLengthConverter.ConvertFrom("1*");
             }
         }
 
@@ -102,19 +102,19 @@ namespace GalraRel.Screensaver.View
                 if (Globals.IsUpdateEnabled)
                 {
                     UpdateGrid.Visibility = Visibility.Visible;
-                    GridLengthConverter gl = new GridLengthConverter();
-                    FirstColumn.Width = (GridLength)gl.ConvertFrom("0");
-                    UpdateColumn.Width = (GridLength)gl.ConvertFrom("2*");
-                    LastColumn.Width = (GridLength)gl.ConvertFrom("0");
+                    GridLengthConverter gridLengthConverter = new GridLengthConverter();
+                    FirstColumn.Width = (GridLength)gridLengthConverter.ConvertFrom("0");
+                    UpdateColumn.Width = (GridLength)gridLengthConverter.ConvertFrom("2*");
+                    LastColumn.Width = (GridLength)gridLengthConverter.ConvertFrom("0");
                     CheckForUpdates();
                 }
                 else
                 {
                     UpdateGrid.Visibility = Visibility.Hidden;
-                    GridLengthConverter gl1 = new GridLengthConverter();
-                    FirstColumn.Width = (GridLength)gl1.ConvertFrom("1.5*");
-                    UpdateColumn.Width = (GridLength)gl1.ConvertFrom("0");
-                    LastColumn.Width = (GridLength)gl1.ConvertFrom("1*");
+                    GridLengthConverter gridLengthConverter = new GridLengthConverter();
+                    FirstColumn.Width = (GridLength)gridLengthConverter.ConvertFrom("1.5*");
+                    UpdateColumn.Width = (GridLength)gridLengthConverter.ConvertFrom("0");
+                    LastColumn.Width = (GridLength)gridLengthConverter.ConvertFrom("1*");
                 }
             }
         }
