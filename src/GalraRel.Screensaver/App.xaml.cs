@@ -853,7 +853,6 @@ namespace GalraRel.Screensaver
 
         #endregion
 
-        internal static List<IntPtr> WindowHandles = new List<IntPtr>();
         /// <summary>
         /// Defaults to screensaver mode, so an unhandled exception before the arguments are parsed
         /// still triggers Restart().

@@ -209,11 +209,6 @@ namespace GalraRel.Screensaver.View
             BannerImage.Visibility = Visibility.Visible;
             BannerImage.Opacity = 1;
 
-            // The handle is recorded so that IsWindowScreensaver can recognise this window as one
-            // of the screensaver's own.
-            var hwnd = new WindowInteropHelper(GetWindow(this)).Handle;
-            App.WindowHandles.Add(hwnd);
-
             // Need to set window focus to allow KeyDown functionality
             KeyDown += new System.Windows.Input.KeyEventHandler(MainWindow_KeyDown);
 
@@ -1166,16 +1161,8 @@ namespace GalraRel.Screensaver.View
                 return false;
         }
 
-        bool IsWindowScreensaver(Window wnd)
-        {
-            if (App.WindowHandles.Contains(new WindowInteropHelper(wnd).Handle)) return true;
-
-            return false;
-        }
-
         /// <summary>
-        /// Returns true when a window of this application is the foreground window. A screensaver
-        /// window still loading counts too, since its handle is recorded only in Window_Loaded.
+        /// Returns true when a window of this application is the foreground window.
         /// </summary>
         bool IsApplicationActive()
         {
@@ -1191,8 +1178,8 @@ namespace GalraRel.Screensaver.View
         {
             if (IsTesting) return;
 
-            // _loaded stops a deactivation during startup, before this window's handle is
-            // recorded, from closing the screensaver.
+            // _loaded stops a deactivation during startup, before Window_Loaded has run, from
+            // closing the screensaver.
             if (_loaded && !IsApplicationActive())
             {
                 App.Close();

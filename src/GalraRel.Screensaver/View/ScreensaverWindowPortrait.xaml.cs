@@ -173,11 +173,6 @@ namespace GalraRel.Screensaver.View
             BannerImage.Visibility = Visibility.Visible;
             BannerImage.Opacity = 1;
 
-            Window windowInstance = Window.GetWindow(this);
-            // Registering the handle lets IsWindowScreensaver recognise this window. It is added
-            // only once the window has loaded.
-            App.WindowHandles.Add(new WindowInteropHelper(windowInstance).Handle);
-
             // Attached only once the window has loaded, so key presses before that do not close
             // it.
             KeyDown += MainWindow_KeyDown;
@@ -1189,20 +1184,8 @@ namespace GalraRel.Screensaver.View
         }
 
 
-        private bool IsWindowScreensaver(Window wnd)
-        {
-            if (App.WindowHandles.Contains(new WindowInteropHelper(wnd).Handle))
-            {
-                return true;
-            }
-
-            return false;
-        }
-
         /// <summary>
-        /// Returns true when an open window of this application is the foreground window. A
-        /// screensaver window still loading counts too, since its handle is registered in
-        /// App.WindowHandles only in Window_Loaded.
+        /// Returns true when an open window of this application is the foreground window.
         /// </summary>
         private bool IsApplicationActive()
         {
