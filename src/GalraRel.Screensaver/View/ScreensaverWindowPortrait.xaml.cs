@@ -681,10 +681,9 @@ namespace GalraRel.Screensaver.View
             {
                 if (localArticles.Count >= Globals.ViewArticleCountPortrait)
                 {
-                    NewsPanelB newB2 = null;
                     PanelB2.BeginInit();
                     ClearPanel(PanelB2);
-                    newB2 = new NewsPanelB(ViewModel, localArticles[6]);
+                    NewsPanelB newB2 = new NewsPanelB(ViewModel, localArticles[6]);
                     newB2.Name = "bottomPanel2";
                     newB2.Animations.Add(NewsPanelB.AnimationEnum.SlideRight);
                     newB2.Width = PanelB2.ActualWidth;
@@ -705,10 +704,9 @@ namespace GalraRel.Screensaver.View
             {
                 if (localArticles.Count >= Globals.ViewArticleCountPortrait)
                 {
-                    NewsPanelB newB1 = null;
                     PanelB1.BeginInit();
                     ClearPanel(PanelB1);
-                    newB1 = new NewsPanelB(ViewModel, localArticles[7]);
+                    NewsPanelB newB1 = new NewsPanelB(ViewModel, localArticles[7]);
                     newB1.Name = "bottomPanel1";
                     newB1.Animations.Add(NewsPanelB.AnimationEnum.FadeIn);
                     newB1.Width = PanelB1.ActualWidth;
