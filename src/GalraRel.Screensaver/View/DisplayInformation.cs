@@ -253,9 +253,11 @@ namespace GalraRel.Screensaver.View
             get
             {
                 // Re-queries and replaces the stored snapshot, so the next poll compares against
-                // this result.
-                lock(screensLock) _screens = GetDisplays().ToList();
-                return _screens;
+                // this result. The query is returned from a local, as in the poll, since the poll
+                // may replace the stored one meanwhile.
+                var screens = GetDisplays().ToList();
+                lock(screensLock) _screens = screens;
+                return screens;
             }
         }
 
